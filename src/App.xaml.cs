@@ -40,6 +40,16 @@ public partial class App : System.Windows.Application
             ex.Handled = true;
         };
 
+        // BootLogAccess.Request starts an elevated copy with these arguments and waits for its exit
+        // code. It only grants the log and opens nothing, and it comes before the mutex, which the
+        // running copy holds.
+        int grantAt = Array.IndexOf(e.Args, "--grant-boot-log");
+        if (grantAt >= 0 && grantAt + 1 < e.Args.Length)
+        {
+            Shutdown(BootLogAccess.Grant(e.Args[grantAt + 1]));
+            return;
+        }
+
         // The mutex is held for the whole life of the process; when "first" is false another copy
         // already owns the name, and only the --shot run continues past the next check.
         _single = new System.Threading.Mutex(true, "Local\\Daybreak.Dashboard", out var first);

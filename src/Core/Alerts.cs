@@ -29,8 +29,8 @@ public static class Alerts
             // itself is excluded from its own average.
             List<StartRow> peers = h.Starts.Where(x => x.Kind == last.Kind && x.Ts < last.Ts && x.Ts >= last.Ts - 30L * 86_400_000).ToList();
             // The full measure is used only when this start has it and at least three peers do;
-            // otherwise every start is compared on the headline figure.
-            Basis basis = Boot.Full(last) != null && peers.Count(p => Boot.Full(p) != null) >= 3 ? Basis.Full : Basis.Headline;
+            // otherwise every start is compared up to the sign-in screen.
+            Basis basis = Boot.Full(last) != null && peers.Count(p => Boot.Full(p) != null) >= 3 ? Basis.Full : Basis.Screen;
             List<double> vals = peers.Select(p => Boot.Value(p, basis)).Where(v => v != null).Select(v => (double)v!).ToList();
             long? cur = Boot.Value(last, basis);
             if (cur != null && vals.Count >= 3)
@@ -55,8 +55,8 @@ public static class Alerts
                 db.SetState("alerted_unexpected", new Marker { Ts = prev.Ts });
                 string when = prev.Approx ? "before this start" : "at " + Fmt.Local(prev.Ts).ToString("HH:mm 'on' ddd d MMM");
                 db.AddAlert("unexpected", 2,
-                    prev.Kind == StopKind.BugCheck ? "The PC stopped with a blue screen" : "The PC shut down unexpectedly",
-                    prev.Kind == StopKind.BugCheck
+                    prev.Kind == StopKind.BlueScreen ? "The PC stopped with a blue screen" : "The PC shut down unexpectedly",
+                    prev.Kind == StopKind.BlueScreen
                         ? $"Windows crashed {when} with stop code {prev.BugCheck}."
                         : $"Windows was last running {when} and was not shut down properly: a power cut, a freeze or a held power button.");
             }

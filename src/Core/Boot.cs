@@ -1,5 +1,8 @@
 namespace Daybreak.Core;
 
+/// <summary>What a start is measured to: Screen is power-on to the sign-in screen, Full to a settled desktop.</summary>
+public enum Basis { Screen, Full }
+
 /// <summary>
 /// Where a start's milliseconds went, and the totals a start is ranked by.
 /// </summary>

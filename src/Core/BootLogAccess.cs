@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
 using System.Security.Principal;
-using Mint.Win32;
 
 namespace Daybreak.Core;
 

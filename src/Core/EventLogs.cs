@@ -5,6 +5,27 @@ using System.Xml.Linq;
 
 namespace Daybreak.Core;
 
+/// <summary>One event record as <see cref="EventLogs"/> read it.</summary>
+public sealed class Ev
+{
+    public long Ts;
+    public string Provider = "";
+    public int Id;
+    public Guid? Activity;
+    public Dictionary<string, string> Data = new();
+    /// <summary>The unnamed Data values, in order.</summary>
+    public List<string> List = new();
+    public byte[]? Binary;
+
+    /// <summary>An empty value counts as missing, so callers can chain fallbacks with ??.</summary>
+    public string? S(string name) => Data.TryGetValue(name, out var v) && v != "" ? v : null;
+
+    public long? L(string name) => long.TryParse(S(name), out var n) ? n : null;
+
+    /// <summary>A time field, such as StartTime or WakeTime, in Unix milliseconds.</summary>
+    public long? Time(string name) => S(name) is { } t ? EventLogs.ParseTime(t) : null;
+}
+
 /// <summary>
 /// Reads the records Windows kept in an event log, as namespace-free <see cref="Ev"/> values in order.
 /// </summary>

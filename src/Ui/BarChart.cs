@@ -207,3 +207,22 @@ public sealed class BarChart : FrameworkElement
         }
     }
 }
+
+/// <summary>One stack on a <see cref="BarChart"/>: its time, a value per series, the tooltip's lines and what a click hands on.</summary>
+public sealed class Bar
+{
+    public long T;
+    /// <summary>A NaN part is a missing one, not a zero.</summary>
+    public double[] Parts = [];
+    public string[] Tip = [];
+    public object? Tag;
+    public double Total => Parts.Where(p => p > 0).Sum();
+}
+
+/// <summary>A change marker along a chart's axis: its time, its ChangeKind and its tooltip's lines.</summary>
+public sealed class Mark
+{
+    public long T;
+    public int Kind;
+    public string[] Lines = [];
+}

@@ -66,7 +66,7 @@ public sealed class LicencePage : PageBase
 
         // What the licence covers.
         var what = new Table(("", 1.0, false));
-        what.SetRows(new()
+        what.SetRows(new List<string[]>
         {
             new[] { "Daybreak keeps running after the 14-day trial: recording, charts, history, change markers, alerts and export" },
             new[] { "One PC, one payment, no subscription" },
@@ -116,7 +116,7 @@ public sealed class LicencePage : PageBase
         {
             LicenceState.Licensed => status.Message,
             LicenceState.Trial => "Everything works during the trial. When it ends, Daybreak stops until a licence key is entered.",
-            LicenceState.Expired => "The trial has ended, so Daybreak has stopped: it is not recording starts and shutdowns or sending alerts. Enter a licence key to start it again. Everything recorded so far is kept.",
+            LicenceState.TrialExpired => "The trial has ended, so Daybreak has stopped: it is not recording starts and shutdowns or sending alerts. Enter a licence key to start it again. Everything recorded so far is kept.",
             _ => status.Message + " Daybreak has stopped until this is sorted out; everything recorded so far is kept."
         };
 

@@ -108,7 +108,7 @@ namespace Daybreak.Ui
 			var kinds = others.GroupBy(s => s.Kind).Select(g => $"{g.Count()} {(g.Count() == 1 ? StartKind.Name(g.Key) : StartKind.Plural(g.Key)).ToLowerInvariant()}").ToList();
 			_basis.Text = $"These figures are for {StartKind.Plural(last.Kind).ToLowerInvariant()}, the way this PC last started, and run from {Boot.BasisText(basis)}. Time spent waiting at the sign-in screen is never counted."
 				+ (kinds.Count > 0 ? $" The last 30 days also had {string.Join(" and ", kinds)}, kept apart on the Startups page." : "")
-				+ (basis == Basis.Prepare ? " Sign-in to a settled desktop is timed by Daybreak at each sign-in from now on, and by Windows once detailed boot data is on." : "");
+				+ (basis == Basis.Screen ? " Sign-in to a settled desktop is timed by Daybreak at each sign-in from now on, and by Windows once detailed boot data is on." : "");
 
 			long from = now - 90 * Day;
 			var chart = h.Starts.Where(s => s.Kind == last.Kind && s.Ts >= from).ToList();

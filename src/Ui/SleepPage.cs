@@ -46,7 +46,7 @@ public sealed class SleepPage : PageBase
             Kit.Titled("Time to wake from sleep", _chart),
             _detail,
             Kit.Titled("Every sleep  ·  click one for the full detail",
-                Kit.Stack(10, _table, _more, Kit.T("Sleep here means standby (S1 to S3). Hibernation and fast startup bring Windows back from disk, so they are listed under Startups. Modern Standby (S0) is not recorded.", 12, Kit.Faint, sub: true))));
+                Kit.Stack(10, _table, _more, Kit.T("Sleep here means standby (S1 to S3). Hibernation and fast startup bring Windows back from disk, so they are listed under Startups. Modern Standby (S0) is not recorded.", 12, Kit.Faint, wrap: true))));
         Content = Kit.Stack(14, Kit.Bar(_pills, export, _note), _body);
     }
 

@@ -39,7 +39,7 @@ public sealed class ShutdownsPage : PageBase
 		{
 			long now = Fmt.Now;
 			Kit.RunExport(_note, "daybreak-shutdowns", "shutdowns",
-				file => Export.Stops(Hist.Get(App.Data), _days == 0 ? 0 : now - _days * Period.Day, now, file));
+				file => Export.Stops(Hist.Get(App.Data), _days == 0 ? 0 : now - _days * Fmt.Day, now, file));
 		};
 		_pills = Kit.Pills(Kit.Periods, _days, v => { _days = v; Load(); });
 		_body = Kit.Stack(14, Kit.Tiles(_last, _avg, _worst, _crashes),
@@ -67,11 +67,11 @@ public sealed class ShutdownsPage : PageBase
 		// changes the revision and triggers a fresh load on the next update.
 		_rev = Recorder.Revision;
 		var h = Hist.Get(App.Data);
-		long now = Fmt.Now, from = _days == 0 ? 0L : now - _days * Period.Day;
+		long now = Fmt.Now, from = _days == 0 ? 0L : now - _days * Fmt.Day;
 		var shown = h.Stops.Where(s => s.Ts >= from).ToList();
 		// With no period limit the chart starts one day before the oldest shown stop, or 30 days
 		// back when there is none, so the axis never spans from time zero.
-		if (_days == 0) from = shown.Count > 0 ? shown[0].Ts - Period.Day : now - 30L * Period.Day;
+		if (_days == 0) from = shown.Count > 0 ? shown[0].Ts - Fmt.Day : now - 30L * Fmt.Day;
 		// Crashes and stops with no measured duration are left out of the average, the slowest
 		// figure and the chart, but still counted and listed.
 		var timed = shown.Where(s => !StopKind.IsCrash(s.Kind) && s.Ms != null).ToList();
@@ -151,9 +151,9 @@ public sealed class ShutdownsPage : PageBase
 			new[] { "Stop code", s.BugCheck ?? "" },
 			new[] { "What this means", s.Kind switch
 			{
-				StopKind.FastStartup => "Fast startup is on, so Windows signed everyone out and hibernated its core instead of closing down completely. The next power-on is a fast startup.",
-				StopKind.Crash => "Windows was not shut down properly: the power was cut, the PC froze, or the power button was held down. Found by Windows at the next start.",
-				StopKind.Bugcheck => "Windows crashed with a stop error (a blue screen).",
+				StopKind.Fast => "Fast startup is on, so Windows signed everyone out and hibernated its core instead of closing down completely. The next power-on is a fast startup.",
+				StopKind.Unexpected => "Windows was not shut down properly: the power was cut, the PC froze, or the power button was held down. Found by Windows at the next start.",
+				StopKind.BlueScreen => "Windows crashed with a stop error (a blue screen).",
 				_ => "",
 			} },
 		};

@@ -1,0 +1,86 @@
+// A stand-in for the maker's licensing and update library, which no registry serves, and for its
+// licence server, which can't be reached from here. It never contacts a server: it runs the free
+// trial for real, holds no licence, accepts no key and finds no update.
+using System.Diagnostics;
+using System.Globalization;
+
+namespace Mint.Client;
+
+public sealed class MintOptions
+{
+    public string ServerUrl { get; init; } = "";
+    public string Product { get; init; } = "";
+    public string AppVersion { get; init; } = "";
+    public DateOnly ReleasedOn { get; init; }
+    public string LicencePublicKey { get; init; } = "";
+    public string ReleasePublicKey { get; init; } = "";
+    public int TrialDays { get; init; }
+    public string DataDirectory { get; init; } = "";
+}
+
+public enum LicenceState { Trial, TrialExpired, Licensed, Grace, Revoked, VersionNotCovered }
+
+public sealed record Licence(DateOnly UpdatesUntil, DateTimeOffset? OfflineUntil);
+
+public sealed record LicenceStatus(LicenceState State, string Message)
+{
+    /// <summary>Only a running trial, a licence and its grace period let the program run.</summary>
+    public bool CanRun => State is LicenceState.Trial or LicenceState.Licensed or LicenceState.Grace;
+    public int TrialDaysLeft { get; init; }
+    public Licence? Licence { get; init; }
+    public bool LicenceFileRejected { get; init; }
+}
+
+public enum CheckOutcome { Confirmed, Unreachable, Revoked }
+
+public sealed record RefreshResult(LicenceStatus Status, CheckOutcome Outcome);
+
+public sealed record ActivateResult(bool Success, LicenceStatus Status, string Message);
+
+public sealed record UpdateInfo(string Version, long Size, string Notes);
+
+public sealed record UpdateCheck(UpdateInfo? Update, bool Entitled, string LatestVersion, string RenewUrl);
+
+public sealed class MintUnreachableException() : Exception("The licence server could not be reached.");
+
+public sealed class UpdateVerificationException(string message) : Exception(message);
+
+public sealed class MintClient(MintOptions options)
+{
+    string TrialFile => Path.Combine(options.DataDirectory, "trial");
+
+    /// <summary>
+    /// The free trial: the first call records today in the data directory, and the trial runs for
+    /// TrialDays whole days from then.
+    /// </summary>
+    public LicenceStatus GetStatus()
+    {
+        var today = DateOnly.FromDateTime(DateTime.Now);
+        if (!File.Exists(TrialFile))
+        {
+            Directory.CreateDirectory(options.DataDirectory);
+            File.WriteAllText(TrialFile, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
+        }
+        var began = DateOnly.ParseExact(File.ReadAllText(TrialFile).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        // A clock set back before the first day gives no more than the whole trial.
+        int left = Math.Clamp(options.TrialDays - (today.DayNumber - began.DayNumber), 0, options.TrialDays);
+        return left > 0
+            ? new(LicenceState.Trial, $"The free trial has {left} day{(left == 1 ? "" : "s")} left.") { TrialDaysLeft = left }
+            : new(LicenceState.TrialExpired, $"The {options.TrialDays}-day trial has ended.");
+    }
+
+    public Task<RefreshResult> RefreshAsync(bool force = false) => Task.FromResult(new RefreshResult(GetStatus(), CheckOutcome.Unreachable));
+
+    /// <summary>No licence server answers here, so no key is ever accepted.</summary>
+    public Task<ActivateResult> ActivateAsync(string key)
+        => Task.FromResult(new ActivateResult(false, GetStatus(), "This licence key was not accepted."));
+
+    public Task<bool> DeactivateAsync() => Task.FromResult(false);
+
+    public Task<UpdateCheck> CheckForUpdateAsync() => Task.FromException<UpdateCheck>(new MintUnreachableException());
+
+    public Task<string> DownloadUpdateAsync(UpdateInfo update, IProgress<double> progress)
+        => Task.FromException<string>(new MintUnreachableException());
+
+    public void LaunchInstaller(string path, UpdateInfo update) => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
+}
