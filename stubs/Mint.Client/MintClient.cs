@@ -24,8 +24,8 @@ public sealed record Licence(DateOnly UpdatesUntil, DateTimeOffset? OfflineUntil
 
 public sealed record LicenceStatus(LicenceState State, string Message)
 {
-    /// <summary>Only a running trial, a licence and its grace period let the program run.</summary>
-    public bool CanRun => State is LicenceState.Trial or LicenceState.Licensed or LicenceState.Grace;
+    /// <summary>False unless GetStatus found the trial running, so a status nobody checked never lets the program run.</summary>
+    public bool CanRun { get; init; }
     public int TrialDaysLeft { get; init; }
     public Licence? Licence { get; init; }
     public bool LicenceFileRejected { get; init; }
@@ -65,7 +65,7 @@ public sealed class MintClient(MintOptions options)
         // A clock set back before the first day gives no more than the whole trial.
         int left = Math.Clamp(options.TrialDays - (today.DayNumber - began.DayNumber), 0, options.TrialDays);
         return left > 0
-            ? new(LicenceState.Trial, $"The free trial has {left} day{(left == 1 ? "" : "s")} left.") { TrialDaysLeft = left }
+            ? new(LicenceState.Trial, $"The free trial has {left} day{(left == 1 ? "" : "s")} left.") { TrialDaysLeft = left, CanRun = true }
             : new(LicenceState.TrialExpired, $"The {options.TrialDays}-day trial has ended.");
     }
 
