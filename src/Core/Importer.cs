@@ -398,7 +398,7 @@ public static class Importer
                     if (s is null) continue;
 
                     db.SetStartWin(s.Ts, ev.L("BootTime"), ev.L("MainPathBootTime"), ev.L("BootPostBootTime"),
-                                   (ev.L("BootIsDegradation") ?? 0) > 0, DataJson(ev));
+                                   ev.S("BootIsDegradation") == "true", DataJson(ev));
                     // The parent is keyed by the stored start's Ts, while ClosedTs is the
                     // breakdown event's own time, which is what culprits are measured against.
                     parents.Add((1, "start", s.Ts, ev.Ts, ev.Activity));
@@ -412,7 +412,7 @@ public static class Importer
                             ?? stops.LastOrDefault(x => x.Ts <= ev.Ts);
                     if (s is null) continue;
 
-                    db.SetStopWin(s.Ts, ev.L("ShutdownTime"), (ev.L("ShutdownIsDegradation") ?? 0) > 0, DataJson(ev));
+                    db.SetStopWin(s.Ts, ev.L("ShutdownTime"), ev.S("ShutdownIsDegradation") == "true", DataJson(ev));
                     parents.Add((2, "stop", s.Ts, ev.Ts, ev.Activity));
                     st.WinStops++;
                 }
@@ -424,7 +424,7 @@ public static class Importer
                     var s = sleeps.LastOrDefault(x => x.WakeTs <= ev.Ts + 60_000 && ev.Ts - x.WakeTs < 1_800_000);
                     if (s is null) continue;
                     db.SetSleepWin(s.SleepTs, ev.L("StandbySuspendTotal"), ev.L("StandbyResumeTotal"),
-                                   (ev.L("StandbyIsDegradation") ?? 0) > 0, DataJson(ev));
+                                   ev.S("StandbyIsDegradation") == "true", DataJson(ev));
                     parents.Add((3, "sleep", s.SleepTs, ev.Ts, ev.Activity));
                     st.WinSleeps++;
                 }

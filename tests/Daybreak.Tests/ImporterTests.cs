@@ -27,7 +27,7 @@ public class ImporterTests : TempData
         var evs = new List<Ev>
         {
             Event(100, T0 + 120_000, boot, ("BootStartTime", Iso(T0)), ("BootTime", "30000"), ("MainPathBootTime", "22000"),
-                  ("BootPostBootTime", "8000"), ("BootIsDegradation", "1"), ("Unused", "")),
+                  ("BootPostBootTime", "8000"), ("BootIsDegradation", "true"), ("Unused", "")),
             Event(200, stopTs + 90_000, null, ("ShutdownEndTime", Iso(stopTs)), ("ShutdownTime", "5000")),
             Event(300, wakeTs + 30_000, null, ("StandbySuspendTotal", "1000"), ("StandbyResumeTotal", "2000")),
             // Far from its parent in time, but it shares the boot's activity id.
