@@ -47,18 +47,21 @@ public sealed class UpdateVerificationException(string message) : Exception(mess
 
 public sealed class MintClient(MintOptions options)
 {
-    string TrialFile => Path.Combine(options.DataDirectory, "trial");
+    // Kept in the library's own folder of the account's local data, not in DataDirectory, so a new
+    // data folder or a deleted licence folder keeps the same trial.
+    string TrialDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Mint", options.Product);
+    string TrialFile => Path.Combine(TrialDir, "trial");
 
     /// <summary>
-    /// The free trial: the first call records today in the data directory, and the trial runs for
-    /// TrialDays whole days from then.
+    /// The free trial: the first call records today, and the trial runs for TrialDays whole days
+    /// from then.
     /// </summary>
     public LicenceStatus GetStatus()
     {
         var today = DateOnly.FromDateTime(DateTime.Now);
         if (!File.Exists(TrialFile))
         {
-            Directory.CreateDirectory(options.DataDirectory);
+            Directory.CreateDirectory(TrialDir);
             File.WriteAllText(TrialFile, today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         }
         var began = DateOnly.ParseExact(File.ReadAllText(TrialFile).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture);
