@@ -58,10 +58,14 @@ public sealed class MainWindow : Window
 
     public void Go(string key)
     {
+        // Without a licence only the Licence page is in reach, whoever asks for another: the
+        // tray's balloons, Kit.Navigate and --shot all come through here.
+        if (!Licensing.Full) key = "Licence";
         _key = key;
         _view.Content = _pages[key];
         _view.ScrollToTop();
         foreach (var (k, entry) in _entries) entry.Background = k == key ? Kit.Panel2 : Brushes.Transparent;
+        ShowEntries();
         _pages[key].Shown();
         _pages[key].Update(_data);
     }
@@ -70,7 +74,17 @@ public sealed class MainWindow : Window
     {
         _data = d;
         _status.Text = d.Status.Text;
+        // A lapse takes the window to the Licence page; a licence brings the other entries back on
+        // this poll, while the page shown stays until another is picked.
+        if (!Licensing.Full && _key != "Licence") { Go("Licence"); return; }
+        ShowEntries();
         _pages[_key].Update(d);
+    }
+
+    void ShowEntries()
+    {
+        foreach (var (k, entry) in _entries)
+            entry.Visibility = Licensing.Full || k == "Licence" ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public bool DemoDetail() => _pages[_key].DemoDetail();
