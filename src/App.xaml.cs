@@ -204,7 +204,7 @@ public partial class App : System.Windows.Application
 
     /// <summary>
     /// End of trial: the recorder stops, exactly as if the app had been exited,
-    /// until a valid key is entered. The window keeps showing the dashboard.
+    /// until a valid key is entered. The window stays open and shows only the Licence page.
     /// </summary>
     void RunOnlyWhenLicensed()
     {
