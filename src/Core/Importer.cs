@@ -181,10 +181,10 @@ public static class Importer
                         // With no start found, the reported time is kept if it lies before the
                         // event. With a start found, it must lie strictly between the start before
                         // and that start. Otherwise the row falls back to one millisecond before
-                        // the found start, and found is non-null on that path.
+                        // the found start, or before the event where no start was found.
                         bool extra = found == null ? when < ev.Ts : when > before && when < found.Ts;
                         stops.Add(extra ? new StopRow { Ts = when, Kind = 4 }
-                                        : new StopRow { Ts = found!.Ts - 1, Kind = 4, Approx = true });
+                                        : new StopRow { Ts = (found?.Ts ?? ev.Ts) - 1, Kind = 4, Approx = true });
                     }
                     break;
                 }
