@@ -153,8 +153,10 @@ public static class Measure
                 // Without the disk counter the disk counts as idle, and only the CPU decides.
                 float diskIdle = 100;
                 try { if (disk != null) diskIdle = Math.Clamp(disk.NextValue(), 0, 100); } catch { }
-                // Returns when quiet began, CalmSeconds before now, not when it was confirmed.
-                if (cpu < HeavyAt && diskIdle > 80 && ++calm >= CalmSeconds) return Fmt.Now - CalmSeconds * 1000L;
+                // A busy second starts the count again, so only CalmSeconds quiet seconds in a row
+                // count. Returns when quiet began, CalmSeconds before now, not when it was confirmed.
+                calm = cpu < HeavyAt && diskIdle > 80 ? calm + 1 : 0;
+                if (calm >= CalmSeconds) return Fmt.Now - CalmSeconds * 1000L;
             }
             return null;
         }
