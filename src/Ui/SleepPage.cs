@@ -105,9 +105,10 @@ public sealed class SleepPage : PageBase
             if (!string.IsNullOrEmpty(blame)) tip.Add("Windows blamed: " + blame);
             return new Bar { T = s.WakeTs, Parts = [(s.BiosMs ?? 0) / 1000.0, driver / 1000.0, (s.WakeMs!.Value - driver) / 1000.0], Tip = tip.ToArray(), Tag = s };
         }).ToList();
-        // The average line appears only when there are at least two wakes. It averages the System
-        // log totals, whereas the Average tile prefers Windows' own figure, so the two can differ.
-        _chart.Set(bars, from, now, null, woke.Count > 1 ? slept.Where(s => s.TotalWake != null).Average(s => s.TotalWake!.Value / 1000.0) : null);
+        // The average line appears only when there are at least two wakes and a bar. It averages
+        // the System log totals, whereas the Average tile prefers Windows' own figure, so the two
+        // can differ.
+        _chart.Set(bars, from, now, null, woke.Count > 1 && bars.Count > 0 ? slept.Where(s => s.TotalWake != null).Average(s => s.TotalWake!.Value / 1000.0) : null);
 
         // Sleeps are held oldest first, so they are reversed to list the newest at the top before
         // the cap is applied.
