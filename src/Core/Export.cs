@@ -18,7 +18,7 @@ public static class Export
     /// Times are written in local time, in a sortable format that spreadsheets read as dates; a
     /// missing time gives an empty cell.
     /// </summary>
-    static string Time(long? ts) => ts is { } t ? Fmt.Local(t).ToString("yyyy-MM-dd HH:mm:ss") : "";
+    static string Time(long? ts) => ts is { } t ? Fmt.Local(t).ToString("yyyy-MM-dd HH:mm:ss", Inv) : "";
 
     /// <summary>
     /// Milliseconds become seconds with three decimals and an invariant point, e.g. 12345 becomes
