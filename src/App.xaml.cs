@@ -267,9 +267,9 @@ public partial class App : System.Windows.Application
             }
 
             // Alerts are taken whether or not they are shown, so alerts that are older than an
-            // hour (3,600,000 ms) or that come in while unlicensed are dropped for good, and at
+            // hour or that come in while unlicensed are dropped for good, and at
             // most the two newest are shown.
-            foreach (var a in Data.TakeUnshownAlerts().Where(a => Licensing.Full && d.Now - a.Ts < 3_600_000).TakeLast(2))
+            foreach (var a in Data.TakeUnshownAlerts().Where(a => Licensing.Full && d.Now - a.Ts < Fmt.Hour).TakeLast(2))
             {
                 // Both the "unexpected" key and any unknown key open the Uptime page.
                 _balloonPage = a.Key switch { "slow" => "Startups", "unexpected" => "Uptime", _ => "Uptime" };

@@ -17,9 +17,9 @@ public static class Alerts
         if (last == null)
             return;
 
-        // Only a start within the last 12 hours (43,200,000 ms) can raise the slow or unexpected
-        // alerts, so an old start found on a later check is ignored.
-        bool recent = now - last.Ts < 12L * 3_600_000;
+        // Only a start within the last 12 hours can raise the slow or unexpected alerts, so an old
+        // start found on a later check is ignored.
+        bool recent = now - last.Ts < 12 * Fmt.Hour;
 
         // The stored marker holds the timestamp of the start already judged, so each start is
         // compared at most once even when the check runs repeatedly.
@@ -27,7 +27,7 @@ public static class Alerts
         {
             // Peers are earlier starts of the same kind in the 30 days before this one; the start
             // itself is excluded from its own average.
-            List<StartRow> peers = h.Starts.Where(x => x.Kind == last.Kind && x.Ts < last.Ts && x.Ts >= last.Ts - 30L * 86_400_000).ToList();
+            List<StartRow> peers = h.Starts.Where(x => x.Kind == last.Kind && x.Ts < last.Ts && x.Ts >= last.Ts - 30 * Fmt.Day).ToList();
             // The full measure is used only when this start has it and at least three peers do;
             // otherwise every start is compared up to the sign-in screen.
             Basis basis = Boot.Full(last) != null && peers.Count(p => Boot.Full(p) != null) >= 3 ? Basis.Full : Basis.Screen;
@@ -67,8 +67,8 @@ public static class Alerts
             StartRow? full = Uptime.LastFullStart(h);
             // This alert sets no marker; the trailing 3-day value passed to AddAlert is all that
             // governs how often it repeats.
-            if (full != null && now - full.Ts > s.RestartDays * 86_400_000L)
-                db.AddAlert("restart", 1, "Time for a restart", $"This PC has not been fully restarted for {(now - full.Ts) / 86_400_000} days. Shutting down with fast startup on does not count; choose Restart.", 3L * 86_400_000);
+            if (full != null && now - full.Ts > s.RestartDays * Fmt.Day)
+                db.AddAlert("restart", 1, "Time for a restart", $"This PC has not been fully restarted for {(now - full.Ts) / Fmt.Day} days. Shutting down with fast startup on does not count; choose Restart.", 3 * Fmt.Day);
         }
     }
 }

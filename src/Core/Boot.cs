@@ -98,8 +98,8 @@ public static class Boot
     {
         double[] In(long from, long to) => starts.Where(s => s.Kind == kind && s.Ts >= from && s.Ts < to).Select(s => Value(s, basis)).Where(v => v is not null).Select(v => (double)v!).ToArray();
         // The upper bound is now plus one so a start stamped exactly now falls inside the window.
-        var month = In(now - 30L * 86400000, now + 1);
-        var prev = In(now - 60L * 86400000, now - 30L * 86400000);
+        var month = In(now - 30 * Fmt.Day, now + 1);
+        var prev = In(now - 60 * Fmt.Day, now - 30 * Fmt.Day);
         var label = StartKind.Plural(kind);
         if (month.Length == 0) return $"No {label.ToLowerInvariant()} have been timed in the last 30 days.";
         // One month alone, or fewer than two starts in either month, gives only an average and no

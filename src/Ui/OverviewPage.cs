@@ -6,8 +6,6 @@ namespace Daybreak.Ui
 {
 	public sealed class OverviewPage : PageBase
 	{
-		private const long Day = 86_400_000L;
-
 		private readonly Border _accessCard;
 
 		public override string Title => "Overview";
@@ -74,7 +72,7 @@ namespace Daybreak.Ui
 			StartRow last = h.Starts[^1];
 			// Only starts of the same kind as the latest one are compared, so the figures never
 			// mix different ways of starting.
-			var candidates = h.Starts.Where(s => s.Kind == last.Kind && s.Ts >= now - 30 * Day).ToList();
+			var candidates = h.Starts.Where(s => s.Kind == last.Kind && s.Ts >= now - 30 * Fmt.Day).ToList();
 			// The basis is chosen once from the 30-day set and then used for every figure below.
 			// Starts that have no value on that basis are dropped from the timed list rather than
 			// counted as zero.
@@ -104,13 +102,13 @@ namespace Daybreak.Ui
 
 			_trend.Text = Boot.Trend(h.Starts, last.Kind, basis, now);
 
-			var others = h.Starts.Where(s => s.Kind != last.Kind && s.Ts >= now - 30 * Day).ToList();
+			var others = h.Starts.Where(s => s.Kind != last.Kind && s.Ts >= now - 30 * Fmt.Day).ToList();
 			var kinds = others.GroupBy(s => s.Kind).Select(g => $"{g.Count()} {(g.Count() == 1 ? StartKind.Name(g.Key) : StartKind.Plural(g.Key)).ToLowerInvariant()}").ToList();
 			_basis.Text = $"These figures are for {StartKind.Plural(last.Kind).ToLowerInvariant()}, the way this PC last started, and run from {Boot.BasisText(basis)}. Time spent waiting at the sign-in screen is never counted."
 				+ (kinds.Count > 0 ? $" The last 30 days also had {string.Join(" and ", kinds)}, kept apart on the Startups page." : "")
 				+ (basis == Basis.Screen ? " Sign-in to a settled desktop is timed by Daybreak at each sign-in from now on, and by Windows once detailed boot data is on." : "");
 
-			long from = now - 90 * Day;
+			long from = now - 90 * Fmt.Day;
 			var chart = h.Starts.Where(s => s.Kind == last.Kind && s.Ts >= from).ToList();
 			_chartTitle.Text = $"{StartKind.Plural(last.Kind)}  ·  last {90} days".ToUpperInvariant();
 			// Chart values are converted from milliseconds to seconds. The average line needs at
@@ -130,10 +128,10 @@ namespace Daybreak.Ui
 			var settings = App.Data.LoadSettings();
 			StartRow? cold = Uptime.LastFullStart(h);
 			if (cold != null)
-				_restart.Set(Fmt.Span(now - cold.Ts), $"cold boot on {Fmt.When(cold.Ts)}", now - cold.Ts > settings.RestartDays * Day ? Kit.Watch : null);
+				_restart.Set(Fmt.Span(now - cold.Ts), $"cold boot on {Fmt.When(cold.Ts)}", now - cold.Ts > settings.RestartDays * Fmt.Day ? Kit.Watch : null);
 			else _restart.Set("–", "no cold boot on record");
 
-			int crashes = h.Stops.Count(s => StopKind.IsCrash(s.Kind) && s.Ts >= now - 90 * Day);
+			int crashes = h.Stops.Count(s => StopKind.IsCrash(s.Kind) && s.Ts >= now - 90 * Fmt.Day);
 			var latest = h.Stops.LastOrDefault(s => StopKind.IsCrash(s.Kind));
 			_crashes.Set(crashes.ToString(), $"in the last 90 days{(latest != null ? $"; the latest on {Fmt.Local(latest.Ts):d MMM yyyy}" : "")}", crashes > 0 ? Kit.Watch : Kit.Good);
 

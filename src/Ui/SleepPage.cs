@@ -38,7 +38,7 @@ public sealed class SleepPage : PageBase
         var export = new Button { Content = "Export to CSV" };
         // The period is worked out again at click time, so the export covers the same span as the
         // page even when the page was loaded earlier.
-        export.Click += (_, _) => { var now = Fmt.Now; Kit.RunExport(_note, "daybreak-sleeps", "sleeps", file => Export.Sleeps(Hist.Get(App.Data), _days == 0 ? 0 : now - _days * 86400000L, now, file)); };
+        export.Click += (_, _) => { var now = Fmt.Now; Kit.RunExport(_note, "daybreak-sleeps", "sleeps", file => Export.Sleeps(Hist.Get(App.Data), _days == 0 ? 0 : now - _days * Fmt.Day, now, file)); };
         _pills = Kit.Pills(Kit.Periods, _days, v => { _days = v; Load(); });
 
         _body = Kit.Stack(14,
@@ -73,11 +73,11 @@ public sealed class SleepPage : PageBase
         _rev = Recorder.Revision;
         var h = Hist.Get(App.Data);
         var now = Fmt.Now;
-        var from = _days == 0 ? 0L : now - _days * 86400000L;
+        var from = _days == 0 ? 0L : now - _days * Fmt.Day;
         var slept = h.Sleeps.Where(s => s.SleepTs >= from).ToList();
         // With "all time" the chart starts one day before the oldest sleep, so the first bar is
         // not drawn on the left edge; with no sleeps it falls back to a 30-day window.
-        if (_days == 0) from = slept.Count > 0 ? slept[0].SleepTs - 86400000L : now - 30 * 86400000L;
+        if (_days == 0) from = slept.Count > 0 ? slept[0].SleepTs - Fmt.Day : now - 30 * Fmt.Day;
         var woke = slept.Where(s => Wake(s).HasValue).ToList();
 
         // The Last wake tile ignores the chosen period and always shows the most recent sleep on

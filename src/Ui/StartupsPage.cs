@@ -10,7 +10,6 @@ namespace Daybreak.Ui;
 public sealed class StartupsPage : PageBase
 {
     private const int MaxRows = 300;
-    private const long DayMs = 86_400_000L;
 
     private int _days = 30;
     private int _rev = -1;
@@ -83,9 +82,8 @@ public sealed class StartupsPage : PageBase
     private (long From, long To) Period()
     {
         var to = Fmt.Now;
-        // A period of 0 days means all time, so the lower bound is 0. For 30 days, from is now
-        // minus 2,592,000,000 ms.
-        return (_days == 0 ? 0 : to - (long)_days * DayMs, to);
+        // A period of 0 days means all time, so the lower bound is 0.
+        return (_days == 0 ? 0 : to - _days * Fmt.Day, to);
     }
 
     public override void Shown()
@@ -112,7 +110,7 @@ public sealed class StartupsPage : PageBase
         // With "all time" selected the lower bound is 0, which would stretch the charts back to
         // 1970; instead the axis starts one day before the earliest start, or 30 days back when
         // there are none. This relies on Starts being in ascending time order.
-        if (_days == 0) from = starts.Count > 0 ? starts[0].Ts - DayMs : now - 30L * DayMs;
+        if (_days == 0) from = starts.Count > 0 ? starts[0].Ts - Fmt.Day : now - 30 * Fmt.Day;
 
         var marks = StartViews.Marks(h.Changes, from, now);
 
@@ -209,7 +207,7 @@ public sealed class StartupsPage : PageBase
         context.Add(["Windows' boot diagnostics", s.WinTotal != null ? "Recorded for this start."
             : Recorder.Status.DiagPerf ? "Windows logged none for this start." : "Not readable yet; see Settings to enable detailed boot data."]);
         // The list holds up to the 8 most recent changes in the 7 days strictly before this start.
-        var recent = h.Changes.Where(c => c.Ts < s.Ts && c.Ts >= s.Ts - 7L * DayMs).Reverse().Take(8).ToList();
+        var recent = h.Changes.Where(c => c.Ts < s.Ts && c.Ts >= s.Ts - 7 * Fmt.Day).Reverse().Take(8).ToList();
         if (recent.Count > 0)
             context.Add(["Changed in the 7 days before", string.Join("\n", recent.Select(c => $"{Fmt.Local(c.Ts):d MMM}  {ChangeKind.Name(c.Kind)}: {c.Title}"))]);
         children.Add(Kit.Facts(context, false));

@@ -69,7 +69,7 @@ public sealed class UptimePage : PageBase
     {
         // Skips the rebuild only while the revision is unchanged and less than a minute has
         // passed. Otherwise durations such as the running session would go stale.
-        if (d.Rev == _rev && d.Now - _loadedAt < 60_000) return;
+        if (d.Rev == _rev && d.Now - _loadedAt < Fmt.Min) return;
         _rev = d.Rev;
         _loadedAt = d.Now;
 
@@ -82,7 +82,7 @@ public sealed class UptimePage : PageBase
         if (last is not null)
             _restart.Set(Fmt.Span(now - last.Ts),
                 $"cold boot on {Fmt.When(last.Ts)}. A fast startup does not count as a restart.",
-                now - last.Ts > settings.RestartDays * 86_400_000L ? Kit.Watch : null);
+                now - last.Ts > settings.RestartDays * Fmt.Day ? Kit.Watch : null);
         else
             _restart.Set("–", "no cold boot on record");
 
@@ -96,14 +96,14 @@ public sealed class UptimePage : PageBase
         // Only finished sessions with a known end that started in the last 90 days count towards
         // the average. A running session would pull the average down.
         var recent = sessions.Where(s => !s.Running && s.EndKnown
-                                         && s.Start.Ts >= now - 90L * 86_400_000L)
+                                         && s.Start.Ts >= now - 90 * Fmt.Day)
                              .ToList();
         _average.Set(recent.Count > 0 ? Fmt.Span((long)recent.Average(s => s.Length)) : "–",
             $"over {recent.Count} session{(recent.Count == 1 ? "" : "s")} in 90 days");
 
         // Counts starts over 8 weeks (56 days) and divides by 8. For example, 20 starts shows
         // "2.5".
-        var week = h.Starts.Count(s => s.Ts >= now - 56L * 86_400_000L);
+        var week = h.Starts.Count(s => s.Ts >= now - 56 * Fmt.Day);
         _perWeek.Set((week / 8.0).ToString("0.#"), $"{week} starts in the last 8 weeks");
 
         // Spans for the strip: the third value is 0 for a running session and 1 for sleep.
