@@ -100,5 +100,5 @@ public static class Uptime
     }
 
     /// <summary>The newest full boot.</summary>
-    public static StartRow? LastFullStart(Hist h) => h.Starts.LastOrDefault(s => s.Kind == 0);
+    public static StartRow? LastFullStart(Hist h) => h.Starts.LastOrDefault(s => s.Kind == StartKind.Cold);
 }

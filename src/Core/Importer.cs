@@ -97,10 +97,10 @@ public static class Importer
                 s.Comment = r.S("param6");
                 s.User = r.S("param7");
                 s.LogMs = ts - r.Ts;
-                // A plain kernel stop turns into kind 1 when the request's param5 mentions
+                // A plain kernel stop turns into a restart when the request's param5 mentions
                 // "restart", in any case.
-                if (kind == 0 && (r.S("param5") ?? "").Contains("restart", StringComparison.OrdinalIgnoreCase))
-                    s.Kind = 1;
+                if (kind == StopKind.Shutdown && (r.S("param5") ?? "").Contains("restart", StringComparison.OrdinalIgnoreCase))
+                    s.Kind = StopKind.Restart;
             }
 
             // The request is cleared whether or not it matched, so each request is used by at most
@@ -122,7 +122,7 @@ public static class Importer
 
                     // For this kind of start, use the moment the session began where it lies
                     // up to 15 seconds before the event.
-                    if (kind == 0 && sessions
+                    if (kind == StartKind.Cold && sessions
                         .Where(k => Math.Abs(k.Ts - ev.Ts) < 3_000)
                         .Select(k => (long?)k.StartTime).FirstOrDefault() is { } began
                         && ev.Ts - began is >= 0 and < 15_000)
@@ -151,14 +151,14 @@ public static class Importer
                     break;
 
                 case (KernelGeneral, 13):
-                    stops.Add(nextStop(ev.Time("StopTime") ?? ev.Ts, 0));
+                    stops.Add(nextStop(ev.Time("StopTime") ?? ev.Ts, StopKind.Shutdown));
                     break;
 
                 case (KernelPower, 42):
                     switch (ev.L("TargetState"))
                     {
-                        case 6: stops.Add(nextStop(ev.Ts, 2)); break;
-                        case 5: stops.Add(nextStop(ev.Ts, 3)); break;
+                        case 6: stops.Add(nextStop(ev.Ts, StopKind.Fast)); break;
+                        case 5: stops.Add(nextStop(ev.Ts, StopKind.Hibernate)); break;
                     }
                     break;
 
@@ -183,8 +183,8 @@ public static class Importer
                         // and that start. Otherwise the row falls back to one millisecond before
                         // the found start, or before the event where no start was found.
                         bool extra = found == null ? when < ev.Ts : when > before && when < found.Ts;
-                        stops.Add(extra ? new StopRow { Ts = when, Kind = 4 }
-                                        : new StopRow { Ts = (found?.Ts ?? ev.Ts) - 1, Kind = 4, Approx = true });
+                        stops.Add(extra ? new StopRow { Ts = when, Kind = StopKind.Unexpected }
+                                        : new StopRow { Ts = (found?.Ts ?? ev.Ts) - 1, Kind = StopKind.Unexpected, Approx = true });
                     }
                     break;
                 }
@@ -221,7 +221,7 @@ public static class Importer
                 }
 
                 // And the going-down timings belong to the stop closest to the moment it slept.
-                if (stops.Where(s => s.Kind is 2 or 3
+                if (stops.Where(s => s.Kind is StopKind.Fast or StopKind.Hibernate
                                      && Math.Abs(s.Ts - slept) < 120_000).MinBy(s => Math.Abs(s.Ts - slept)) is { } got)
                 {
                     long suspend = ev.L("SleepDuration") ?? 0;
@@ -255,15 +255,15 @@ public static class Importer
                 // start, and this start.
                 long after = i > 0 ? starts[i - 1].Ts : 0;
                 var last = stops.Where(s => s.Ts > after && s.Ts < starts[i].Ts).ToList();
-                var row = last.LastOrDefault(s => s.Kind == 4);
+                var row = last.LastOrDefault(s => s.Kind == StopKind.Unexpected);
                 // A stop that was already recorded of another kind in that gap means the machine
                 // did stop properly, so the crash event adds nothing. Only when the gap is empty
                 // is an approximate row made one millisecond before the start.
-                if (row is null) { if (last.Count > 0) continue; row = new StopRow { Ts = starts[i].Ts - 1, Kind = 4, Approx = true }; stops.Add(row); }
+                if (row is null) { if (last.Count > 0) continue; row = new StopRow { Ts = starts[i].Ts - 1, Kind = StopKind.Unexpected, Approx = true }; stops.Add(row); }
 
                 // A bugcheck code of 0 leaves the row as a plain unexpected stop. A non-zero code
                 // is written as eight hex digits, so 0x1A becomes "0x0000001A".
-                if (ev.L("BugcheckCode") is { } code and not 0) { row.Kind = 5; row.BugCheck = $"0x{code:X8}"; }
+                if (ev.L("BugcheckCode") is { } code and not 0) { row.Kind = StopKind.BlueScreen; row.BugCheck = $"0x{code:X8}"; }
             }
         }
 
@@ -277,14 +277,14 @@ public static class Importer
                 var row = stops.Where(s => StopKind.IsCrash(s.Kind) && s.Ts > after && s.Ts < starts[i].Ts).LastOrDefault();
                 if (row is not null)
                 {
-                    row.Kind = 5;
+                    row.Kind = StopKind.BlueScreen;
                     if (ev.S("param1") is { } text) row.BugCheck = text;
                 }
             }
         }
 
         var dwm = Read("Application", "Desktop Window Manager", 9027).Select(e => e.Ts).ToList();
-        foreach (var s in starts.Where(s => s.Kind == 0))
+        foreach (var s in starts.Where(s => s.Kind == StartKind.Cold))
         {
             // FirstOrDefault yields 0 when no screen event falls within two minutes after the
             // kernel time, and the next line treats 0 as not found.
@@ -474,7 +474,7 @@ public static class Importer
             if (ev.S("IntendedPackageStateTextized") != "Installed"
                 || ev.L("ErrorCode") is { } code && code != 0) continue;
             if (ev.S("PackageIdentifier") is { } pi)
-                changes.Add(new ChangeRow { Ts = ev.Ts, Kind = 0,
+                changes.Add(new ChangeRow { Ts = ev.Ts, Kind = ChangeKind.Update,
                     Title = "Windows update " + pi, Detail = "Installed by " + (ev.S("Client") ?? "Windows") + ". From the Setup log." });
         }
 
@@ -485,14 +485,14 @@ public static class Importer
                 || title.Contains("Definition Update", StringComparison.OrdinalIgnoreCase)
                 || System.Text.RegularExpressions.Regex.IsMatch(title, @"^[0-9A-Z]{12}-")) continue;
             bool driver = title.Contains("driver", StringComparison.OrdinalIgnoreCase);
-            changes.Add(new ChangeRow { Ts = ev.Ts, Kind = driver ? 1 : 0,
+            changes.Add(new ChangeRow { Ts = ev.Ts, Kind = driver ? ChangeKind.Driver : ChangeKind.Update,
                 Title = title, Detail = "Installed by Windows Update. From the System log." });
         }
 
         foreach (var ev in Read("System", "Microsoft-Windows-UserPnp", 20001))
         {
             if (ev.S("DriverName") is not { } drv) continue;
-            changes.Add(new ChangeRow { Ts = ev.Ts, Kind = 1,
+            changes.Add(new ChangeRow { Ts = ev.Ts, Kind = ChangeKind.Driver,
                 Title = ("Driver installed: " + drv + " " + ev.S("DriverVersion")).TrimEnd(),
                 Detail = "For " + (ev.S("DeviceInstanceID") ?? "a device") + ". From the System log." });
         }
@@ -505,7 +505,7 @@ public static class Importer
             string v = name + " " + ver;
             // The restart that first logged a driver has nothing before it to compare it with.
             if (driverVersions.TryGetValue(dev, out var old) && old != v)
-                changes.Add(new ChangeRow { Ts = ev.Ts, Kind = 1,
+                changes.Add(new ChangeRow { Ts = ev.Ts, Kind = ChangeKind.Driver,
                     Title = ("Driver changed: " + ev.S("DriverProvider") + " " + v).Replace("  ", " "),
                     Detail = $"Was {old}, for {dev}. From the Kernel-PnP configuration log." });
             // The version is stored on every event, so each change is compared with the one just
@@ -520,7 +520,7 @@ public static class Importer
             if (ev.List.Count < 4 || ev.List[3] != "0") continue;
             string product = ev.List[0];
             if (product is not { Length: > 0 }) continue;
-            changes.Add(new ChangeRow { Ts = ev.Ts, Kind = 2,
+            changes.Add(new ChangeRow { Ts = ev.Ts, Kind = ChangeKind.Program,
                 Title = (product + " " + ev.List[1]).TrimEnd(),
                 Detail = "Installed by Windows Installer. From the Application log." });
         }
@@ -568,7 +568,7 @@ public static class Importer
                         if (!found.Add(text + raw)) continue;
                         // Only the day is known, so noon is used. This keeps the local day
                         // unchanged under most time-zone shifts.
-                        row = new ChangeRow { Ts = Fmt.Unix(d.AddHours(12)), Kind = 2,
+                        row = new ChangeRow { Ts = Fmt.Unix(d.AddHours(12)), Kind = ChangeKind.Program,
                             Title = text,
                             Detail = "Day taken from the installed-programs list; the time of day is not recorded." };
                     }

@@ -169,7 +169,7 @@ public sealed class SettingsPage : PageBase
         _about.SetRows([
             new[] { "Version", Licensing.Version },
             new[] { "Licence", Licensing.ShortLabel(Licensing.Status) },
-            new[] { "Starts on record", $"{h.Starts.Count:N0}{Since(h.Starts.FirstOrDefault()?.Ts)}: {h.Starts.Count(s => s.Kind == 0)} cold boots, {h.Starts.Count(s => s.Kind == 1)} fast startups, {h.Starts.Count(s => s.Kind == 2)} resumes from hibernation" },
+            new[] { "Starts on record", $"{h.Starts.Count:N0}{Since(h.Starts.FirstOrDefault()?.Ts)}: {h.Starts.Count(s => s.Kind == StartKind.Cold)} cold boots, {h.Starts.Count(s => s.Kind == StartKind.Fast)} fast startups, {h.Starts.Count(s => s.Kind == StartKind.Hibernate)} resumes from hibernation" },
             new[] { "Shutdowns on record", $"{h.Stops.Count:N0}{Since(h.Stops.FirstOrDefault()?.Ts)}, {h.Stops.Count(s => StopKind.IsCrash(s.Kind))} of them unexpected" },
             new[] { "Sleeps on record", $"{h.Sleeps.Count:N0}{Since(h.Sleeps.FirstOrDefault()?.SleepTs)}" },
             new[] { "Changes on record", $"{h.Changes.Count:N0} Windows updates, driver changes and program installs" },

@@ -32,9 +32,9 @@ public sealed class StartupsPage : PageBase
 
     public StartupsPage()
     {
-        // Kinds 0, 1 and 2 each get a chart; a chart is hidden when its kind has no starts in the
+        // Each kind of start gets a chart; a chart is hidden when its kind has no starts in the
         // period.
-        _charts = new[] { 0, 1, 2 }
+        _charts = new[] { StartKind.Cold, StartKind.Fast, StartKind.Hibernate }
             .Select(kind =>
             {
                 var heading = Kit.Caption(StartKind.Plural(kind));
@@ -202,7 +202,7 @@ public sealed class StartupsPage : PageBase
         if (stop != null)
             context.Add(["Before this start", StopKind.Name(stop.Kind) + ", " + (stop.Approx ? "time not recorded" : Fmt.WhenSec(stop.Ts))
                 + (stop.Process != null ? ", requested by " + stop.Process : "")]);
-        context.Add(["Daybreak's own timing", s.OwnNote ?? (s.Kind == 2
+        context.Add(["Daybreak's own timing", s.OwnNote ?? (s.Kind == StartKind.Hibernate
             ? "Not taken: a resume from hibernation has no sign-in to time." : "Not taken: Daybreak was not running at this sign-in.")]);
         context.Add(["Windows' boot diagnostics", s.WinTotal != null ? "Recorded for this start."
             : Recorder.Status.DiagPerf ? "Windows logged none for this start." : "Not readable yet; see Settings to enable detailed boot data."]);

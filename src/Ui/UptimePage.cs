@@ -139,12 +139,12 @@ public sealed class UptimePage : PageBase
             {
                 T = Fmt.Unix(monday.AddDays(-7 * k + 3.5)),
                 // `NaN` is deliberate: a week with no starts leaves nothing to draw at all.
-                Parts = [Cnt(0), Cnt(1), Cnt(2)],
+                Parts = [Cnt(StartKind.Cold), Cnt(StartKind.Fast), Cnt(StartKind.Hibernate)],
                 Tip =
                 [
                     $"Week of {monday.AddDays(-7 * k):d MMM yyyy}",
                     $"{inWeek.Count} start{(inWeek.Count == 1 ? "" : "s")}",
-                    $"{inWeek.Count(s => s.Kind == 0)} cold, {inWeek.Count(s => s.Kind == 1)} fast, {inWeek.Count(s => s.Kind == 2)} from hibernation",
+                    $"{inWeek.Count(s => s.Kind == StartKind.Cold)} cold, {inWeek.Count(s => s.Kind == StartKind.Fast)} fast, {inWeek.Count(s => s.Kind == StartKind.Hibernate)} from hibernation",
                 ],
             });
         }
