@@ -76,14 +76,14 @@ public static class Importer
             .Select(e => (e.Ts, StartTime: e.Time("StartTime") ?? e.Ts)).ToList();
 
         // The time the firmware handed over, matched to a start by moment rather than position.
-        var previous = evs.Where(e => e.Provider == KernelBoot && e.Id == 30
+        var firmware = evs.Where(e => e.Provider == KernelBoot && e.Id == 30
                                       && e.L("ExitBootServicesExit") is > 0)
             .Select(e => (e.Ts, Exit: e.L("ExitBootServicesExit")!.Value)).ToList();
 
         // The last request to stop; it goes with the next stop that follows it.
         Ev? request = null;
 
-        StopRow nextStop(long ts, int kind)
+        StopRow NewStop(long ts, int kind)
         {
             var s = new StopRow { Ts = ts, Kind = kind };
 
@@ -129,9 +129,9 @@ public static class Importer
                         s.KernelTs = began;
 
                     // The time spent before the operating system took over.
-                    if (previous.Where(f => Math.Abs(f.Ts - ev.Ts) < 3_000)
-                            .Select(f => (long?)f.Exit).FirstOrDefault() is { } start)
-                        s.PreOs = start;
+                    if (firmware.Where(f => Math.Abs(f.Ts - ev.Ts) < 3_000)
+                            .Select(f => (long?)f.Exit).FirstOrDefault() is { } exit)
+                        s.PreOs = exit;
 
                     starts.Add(s);
                     break;
@@ -151,14 +151,14 @@ public static class Importer
                     break;
 
                 case (KernelGeneral, 13):
-                    stops.Add(nextStop(ev.Time("StopTime") ?? ev.Ts, StopKind.Shutdown));
+                    stops.Add(NewStop(ev.Time("StopTime") ?? ev.Ts, StopKind.Shutdown));
                     break;
 
                 case (KernelPower, 42):
                     switch (ev.L("TargetState"))
                     {
-                        case 6: stops.Add(nextStop(ev.Ts, StopKind.Fast)); break;
-                        case 5: stops.Add(nextStop(ev.Ts, StopKind.Hibernate)); break;
+                        case 6: stops.Add(NewStop(ev.Ts, StopKind.Fast)); break;
+                        case 5: stops.Add(NewStop(ev.Ts, StopKind.Hibernate)); break;
                     }
                     break;
 
@@ -182,9 +182,9 @@ public static class Importer
                         // event. With a start found, it must lie strictly between the start before
                         // and that start. Otherwise the row falls back to one millisecond before
                         // the found start, or before the event where no start was found.
-                        bool extra = found == null ? when < ev.Ts : when > before && when < found.Ts;
-                        stops.Add(extra ? new StopRow { Ts = when, Kind = StopKind.Unexpected }
-                                        : new StopRow { Ts = (found?.Ts ?? ev.Ts) - 1, Kind = StopKind.Unexpected, Approx = true });
+                        bool kept = found == null ? when < ev.Ts : when > before && when < found.Ts;
+                        stops.Add(kept ? new StopRow { Ts = when, Kind = StopKind.Unexpected }
+                                       : new StopRow { Ts = (found?.Ts ?? ev.Ts) - 1, Kind = StopKind.Unexpected, Approx = true });
                     }
                     break;
                 }
@@ -205,32 +205,32 @@ public static class Importer
             {
                 // The machine came back through a start: the wake-up timings belong to the start
                 // closest to the moment it woke.
-                if (starts.Where(s => Math.Abs(s.Ts - woke) < 10_000).MinBy(s => Math.Abs(s.Ts - woke)) is { } keep)
+                if (starts.Where(s => Math.Abs(s.Ts - woke) < 10_000).MinBy(s => Math.Abs(s.Ts - woke)) is { } start)
                 {
                     if (ev.L("WakeDuration") is { } wd)
                     {
                         // Only a positive BIOS duration replaces the firmware time already taken
                         // from the boot event.
-                        if (ev.L("BiosInitDuration") is { } bios && bios > 0) keep.PreOs = bios;
+                        if (ev.L("BiosInitDuration") is { } bios && bios > 0) start.PreOs = bios;
                         // The screen time is the hibernation read time plus the wake duration,
                         // with a missing read time counted as 0. For example, 4,000 + 2,500 gives
                         // 6,500 ms.
-                        keep.ScreenMs = (ev.L("HiberReadDuration") ?? 0) + wd;
-                        keep.ScreenSrc = "System log";
+                        start.ScreenMs = (ev.L("HiberReadDuration") ?? 0) + wd;
+                        start.ScreenSrc = "System log";
                     }
                 }
 
                 // And the going-down timings belong to the stop closest to the moment it slept.
                 if (stops.Where(s => s.Kind is StopKind.Fast or StopKind.Hibernate
-                                     && Math.Abs(s.Ts - slept) < 120_000).MinBy(s => Math.Abs(s.Ts - slept)) is { } got)
+                                     && Math.Abs(s.Ts - slept) < 120_000).MinBy(s => Math.Abs(s.Ts - slept)) is { } stop)
                 {
                     long suspend = ev.L("SleepDuration") ?? 0;
-                    long screen = suspend + (ev.L("HiberWriteDuration") ?? 0);
+                    long down = suspend + (ev.L("HiberWriteDuration") ?? 0);
                     // This is only set when the stop had a matching request. It is the time from
                     // the request to sleeping, floored at 0, plus the suspend and hibernation
                     // write times. For example, a request 3,000 ms before sleeping with 1,200 +
                     // 800 ms gives 5,000.
-                    got.LogMs = got.RequestTs is { } asked ? Math.Max(0, slept - asked) + screen : null;
+                    stop.LogMs = stop.RequestTs is { } asked ? Math.Max(0, slept - asked) + down : null;
                 }
             }
             else if (target >= 2)
@@ -254,12 +254,12 @@ public static class Importer
                 // Stops are searched strictly between the previous start, or time 0 for the first
                 // start, and this start.
                 long after = i > 0 ? starts[i - 1].Ts : 0;
-                var last = stops.Where(s => s.Ts > after && s.Ts < starts[i].Ts).ToList();
-                var row = last.LastOrDefault(s => s.Kind == StopKind.Unexpected);
+                var between = stops.Where(s => s.Ts > after && s.Ts < starts[i].Ts).ToList();
+                var row = between.LastOrDefault(s => s.Kind == StopKind.Unexpected);
                 // A stop that was already recorded of another kind in that gap means the machine
                 // did stop properly, so the crash event adds nothing. Only when the gap is empty
                 // is an approximate row made one millisecond before the start.
-                if (row is null) { if (last.Count > 0) continue; row = new StopRow { Ts = starts[i].Ts - 1, Kind = StopKind.Unexpected, Approx = true }; stops.Add(row); }
+                if (row is null) { if (between.Count > 0) continue; row = new StopRow { Ts = starts[i].Ts - 1, Kind = StopKind.Unexpected, Approx = true }; stops.Add(row); }
 
                 // A bugcheck code of 0 leaves the row as a plain unexpected stop. A non-zero code
                 // is written as eight hex digits, so 0x1A becomes "0x0000001A".
@@ -269,7 +269,7 @@ public static class Importer
 
         foreach (var ev in Read("System", BugCheck, 1001))
         {
-            if (starts.FindLastIndex(s => s.Ts <= ev.Ts) is var i and >= 0 && i >= 0)
+            if (starts.FindLastIndex(s => s.Ts <= ev.Ts) is var i and >= 0)
             {
                 long after = i > 0 ? starts[i - 1].Ts : 0;
                 // This only upgrades a stop that StopKind already counts as a crash in that gap.
@@ -291,7 +291,7 @@ public static class Importer
             long shown = dwm.FirstOrDefault(t => t > s.KernelTs && t - s.KernelTs < 120_000);
             if (shown == 0) continue;
             // Skipped where the sign-in came less than five seconds after the screen.
-            if (s.LogonTs is { } askedFor && askedFor - shown < 5000) continue;
+            if (s.LogonTs is { } logon && logon - shown < 5000) continue;
             s.ScreenMs = shown - s.KernelTs;
             s.ScreenSrc = "Application log";
         }
@@ -352,11 +352,10 @@ public static class Importer
     /// </summary>
     static void ImportDiagPerf(Db db, ImportStats st)
     {
-        const string channel = "Microsoft-Windows-Diagnostics-Performance/Operational";
         List<Ev> evs;
         try
         {
-            evs = EventLogs.Read(channel, "*");
+            evs = EventLogs.Read(EventLogs.DiagPerf, "*");
             st.DiagPerf = true;
         }
         catch (UnauthorizedAccessException)
