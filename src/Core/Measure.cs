@@ -84,7 +84,7 @@ public static class Measure
         {
             // A stopped wait writes nothing, so a later run can still time this start.
             if (stop.IsCancellationRequested) return null;
-            notes.Add($"The PC had not settled {CalmSeconds} minutes after sign-in, so desktop to settled was not timed.");
+            notes.Add($"The PC had not settled {GiveUpSeconds / 60} minutes after sign-in, so desktop to settled was not timed.");
             goto write;
         }
         // Measured from Explorer's start, not from sign-in.
@@ -156,7 +156,7 @@ public static class Measure
                 // A busy second starts the count again, so only CalmSeconds quiet seconds in a row
                 // count. Returns when quiet began, CalmSeconds before now, not when it was confirmed.
                 calm = cpu < HeavyAt && diskIdle > 80 ? calm + 1 : 0;
-                if (calm >= CalmSeconds) return Fmt.Now - CalmSeconds * 1000L;
+                if (calm >= CalmSeconds) return Fmt.Now - CalmSeconds * Fmt.Sec;
             }
             return null;
         }
