@@ -256,10 +256,10 @@ public partial class App : System.Windows.Application
             {
                 _tipRev = d.Rev;
                 _tipFull = full;
-                var last = Daybreak.Core.Hist.Get(Data).Starts.LastOrDefault();
+                var last = Hist.Get(Data).Starts.LastOrDefault();
                 var tip = full
                     ? last != null
-                        ? $"Daybreak  ·  last start {Fmt.Dur(Daybreak.Core.Boot.Best(last))}  ·  {Daybreak.Core.StartKind.Name(last.Kind).ToLowerInvariant()}, {Fmt.Local(last.Ts):d MMM HH:mm}"
+                        ? $"Daybreak  ·  last start {Fmt.Dur(Boot.Best(last))}  ·  {StartKind.Name(last.Kind).ToLowerInvariant()}, {Fmt.Local(last.Ts):d MMM HH:mm}"
                         : "Daybreak"
                     : "Daybreak  ·  stopped, a licence is needed";
                 // Tooltip text is cut to 120 characters so that a long start summary still fits.

@@ -1,6 +1,3 @@
-using System.Diagnostics.Eventing.Reader;
-using Microsoft.Win32;
-
 namespace Daybreak.Core;
 
 /// <summary>

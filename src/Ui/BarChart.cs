@@ -123,9 +123,9 @@ public sealed class BarChart : FrameworkElement
         }
         // the key, in the top margin where nothing is drawn
         var lx = left + 2;
-        void Key(string name, Brush brush, bool triangle)
+        void Key(string name, Brush brush, bool mark)
         {
-            if (triangle) dc.DrawEllipse(brush, null, new Point(lx + 5, top - 9), 3.5, 3.5);
+            if (mark) dc.DrawEllipse(brush, null, new Point(lx + 5, top - 9), 3.5, 3.5);
             else dc.DrawRoundedRectangle(brush, null, new Rect(lx, top - 13, 10, 9), 2, 2);
             var t = Text(name, Kit.Dim);
             dc.DrawText(t, new Point(lx + 15, top - 16));

@@ -110,7 +110,7 @@ namespace Daybreak.Ui
 
 			long from = now - 90 * Fmt.Day;
 			var chart = h.Starts.Where(s => s.Kind == last.Kind && s.Ts >= from).ToList();
-			_chartTitle.Text = $"{StartKind.Plural(last.Kind)}  ·  last {90} days".ToUpperInvariant();
+			_chartTitle.Text = $"{StartKind.Plural(last.Kind)}  ·  last 90 days".ToUpperInvariant();
 			// Chart values are converted from milliseconds to seconds. The average line needs at
 			// least two values, since a single bar would only sit on its own line.
 			var values = chart.Select(Boot.Best).Where(v => v.HasValue).Select(v => v!.Value / 1000.0).ToList();
@@ -137,7 +137,7 @@ namespace Daybreak.Ui
 
 			var sleep = h.Sleeps.LastOrDefault();
 			if (sleep != null)
-				_wake.Set(Fmt.Dur((long?)sleep.WinResume ?? sleep.TotalWake), Fmt.When(sleep.WakeTs));
+				_wake.Set(Fmt.Dur(sleep.WinResume ?? sleep.TotalWake), Fmt.When(sleep.WakeTs));
 			else _wake.Set("–", "this PC has not slept on record");
 
 			// The six newest starts are listed newest first, across all kinds of start.

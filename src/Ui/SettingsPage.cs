@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Daybreak.Core;
-using Fmt = Daybreak.Core.Fmt;
 
 namespace Daybreak.Ui;
 

@@ -5,7 +5,7 @@ using Daybreak.Core;
 
 namespace Daybreak.Ui;
 
-/// <summary>How a restart reads as four bars: the BIOS, then to the sign-in screen, sign-in, and to
+/// <summary>How a start reads as four bars: the BIOS, then to the sign-in screen, sign-in, and to
 /// settled. Where it came from is in the tip, with what each phase took and what Windows blamed.</summary>
 internal static class StartViews
 {
