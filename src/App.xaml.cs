@@ -113,7 +113,7 @@ public partial class App : System.Windows.Application
         }
 
         SetupTray();
-        Ui.SettingsPage.AutostartFirstRun();
+        SettingsPage.AutostartFirstRun();
 
         _timer.Tick += (_, _) => Poll();
         _timer.Start();

@@ -34,7 +34,7 @@ public sealed class ShutdownsPage : PageBase
 		_more = Kit.T("", 12, Kit.Faint);
 		_detail = new Border { Visibility = Visibility.Collapsed };
 
-		var export = new System.Windows.Controls.Button { Content = "Export to CSV" };
+		var export = new Button { Content = "Export to CSV" };
 		export.Click += (_, _) =>
 		{
 			long now = Fmt.Now;
@@ -157,7 +157,7 @@ public sealed class ShutdownsPage : PageBase
 				_ => "",
 			} },
 		};
-		var stack = new List<System.Windows.UIElement> { Kit.Facts(facts) };
+		var stack = new List<UIElement> { Kit.Facts(facts) };
 		var table = Kit.BlameTable(h.Blame("stop", s.Ts));
 		if (table != null) stack.Add(table);
 		var raw = Kit.RawFields(s.WinFields);
